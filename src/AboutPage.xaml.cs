@@ -231,7 +231,7 @@ namespace Attendance.Mobile.Views
                                         // The ID button is shown only when the server says this
                                         // centre allows attendance with an ID.
                                         btnPhotoWithID.IsVisible = _centerDetail.isAttendanceWithIDAllowed;
-                                        lblLocation.Text = "Current location:" + resultContent + Environment.NewLine + " Latitude:" + lat.ToString() + ", Longitude:" + lon.ToString();
+                                        lblLocation.Text = "Current location:" + _centerDetail.detail + Environment.NewLine + " Latitude:" + lat.ToString() + ", Longitude:" + lon.ToString();
                                         lblLocation.TextColor = Color.Black;
                                         btnPhoto.IsEnabled = true;
                                     }
@@ -246,7 +246,7 @@ namespace Attendance.Mobile.Views
                                     ai.IsVisible = false;
                                     aiLayout.IsVisible = true;
                                     lblMessageError.IsVisible = true;
-                                    lblLocation.Text = "Current location:" + resultContent + Environment.NewLine + " Latitude:" + lat.ToString() + ", Longitude:" + lon.ToString();
+                                    lblLocation.Text = "Current location:" + _centerDetail.detail + Environment.NewLine + " Latitude:" + lat.ToString() + ", Longitude:" + lon.ToString();
                                     lblMessageError.Text = "You are using older version which is not allowed. Please update this with latest version.";
                                     return;
                                 }

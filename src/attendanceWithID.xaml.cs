@@ -73,23 +73,20 @@ namespace Attendance.Mobile.Views
 
                                         var result = await client.PostAsync("/api/userAutentication/getNearestCenters", data);
                                         string resultContent = await result.Content.ReadAsStringAsync();
-                                        var _s = JsonConvert.DeserializeObject<string>(resultContent);
-                                        // The body is parsed as a JSON string; a body that is not
-                                        // a JSON string throws here, and the outer handlers
-                                        // swallow it and leave the previous message in place.
-                                        if (JsonConvert.DeserializeObject<string>(resultContent) != "_ver_error")
+                                        var _s = JsonConvert.DeserializeObject<centerDetail>(resultContent).detail;
+                                        if (_s != "_ver_error")
                                         {
-                                            // An empty body from the server means no work center
+                                            // An empty detail from the server means no work center
                                             // is near enough, so the message tells the user
                                             // attendance is not allowed.
-                                            if (string.IsNullOrWhiteSpace(resultContent))
+                                            if (string.IsNullOrWhiteSpace(_s))
                                             {
                                                 _resultMessage = "You can not give attendance.";
 
                                             }
                                             else
                                             {
-                                                _resultMessage = "Current location:" + resultContent + Environment.NewLine + " Latitude:" + lat.ToString() + ", Longitude:" + lon.ToString();
+                                                _resultMessage = "Current location:" + _s + Environment.NewLine + " Latitude:" + lat.ToString() + ", Longitude:" + lon.ToString();
                                             }
                                         }
                                         else
@@ -97,7 +94,7 @@ namespace Attendance.Mobile.Views
                                             // isError is public and shared with OnAppearing, where
                                             // it decides whether the overlay is hidden.
                                             isError = true;
-                                            _resultMessage = "Current location:" + resultContent + Environment.NewLine + " Latitude:" + lat.ToString() + ", Longitude:" + lon.ToString();
+                                            _resultMessage = "Current location:" + _s + Environment.NewLine + " Latitude:" + lat.ToString() + ", Longitude:" + lon.ToString();
                                         }
                                     }
                                 }
@@ -193,9 +190,10 @@ namespace Attendance.Mobile.Views
                             StringContent data = new StringContent(json, Encoding.UTF8, "application/json");
                             var result = await client.PostAsync("/api/userAutentication/getNearestCenters", data);
                             string resultContent = await result.Content.ReadAsStringAsync();
-                            // Same rule as the poll: an empty answer means the device is not near
+                            var _centerDetail = JsonConvert.DeserializeObject<centerDetail>(resultContent);
+                            // Same rule as the poll: an empty detail means the device is not near
                             // any work center.
-                            if (string.IsNullOrWhiteSpace(resultContent))
+                            if (string.IsNullOrWhiteSpace(_centerDetail.detail))
                             {
                                 lblLocation.Text = "You can not give attendance.";
 
@@ -205,7 +203,7 @@ namespace Attendance.Mobile.Views
                             }
                             else
                             {
-                                lblLocation.Text = "Current location:" + resultContent + Environment.NewLine + " Latitude:" + lat.ToString() + ", Longitude:" + lon.ToString();
+                                lblLocation.Text = "Current location:" + _centerDetail.detail + Environment.NewLine + " Latitude:" + lat.ToString() + ", Longitude:" + lon.ToString();
                                 lblLocation.TextColor = System.Drawing.Color.Black;
                                 btnPhoto.IsEnabled = true;
                             }

@@ -5,7 +5,7 @@ using Attendance.Mobile.Models;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static Attendance.Mobile.Common.DownloadManager;
+using Attendance.Mobile.Common.DownloadManager;
 
 namespace Attendance.Mobile.Views
 {
