@@ -2,29 +2,10 @@
 // call, served from the data in data.json. The face check is a plain stand-in for a face
 // recognition service: a photo matches when its bytes equal the registered photo's.
 // Start: dotnet run --project stubs/Server -- --urls http://127.0.0.1:5074
+using Attendance.Mobile.Models;
+
 namespace Attendance.Server
 {
-    public class Query
-    {
-        public string latitude { get; set; }
-        public string longitude { get; set; }
-        public string version { get; set; }
-        public string image { get; set; }
-        public string address { get; set; }
-        public string empCode { get; set; }
-        public bool isAuthWithID { get; set; }
-    }
-
-    public class Registering
-    {
-        public string name { get; set; }
-        public string department { get; set; }
-        public string college { get; set; }
-        public string photo { get; set; }
-        public string empCode { get; set; }
-        public bool isPhotoChanged { get; set; }
-    }
-
     public class LogQuery
     {
         public string empCode { get; set; }
@@ -51,7 +32,7 @@ namespace Attendance.Server
 
             api.MapGet("/currentversion", (Store store) => Results.Json(store.currentVersion));
 
-            api.MapPost("/getNearestCenters", (Query query, Store store) =>
+            api.MapPost("/getNearestCenters", (para query, Store store) =>
             {
                 if (!string.IsNullOrEmpty(query.version) && store.IsRefused(query.version))
                     return Results.Json(new { detail = "_ver_error", isAttendanceWithIDAllowed = false });
@@ -59,7 +40,7 @@ namespace Attendance.Server
                 return Results.Json(new { detail = centre?.name ?? "", isAttendanceWithIDAllowed = centre?.isAttendanceWithIDAllowed ?? false });
             });
 
-            api.MapPost("/getUserDetail", (Query query, Store store) =>
+            api.MapPost("/getUserDetail", (para query, Store store) =>
             {
                 lock (store)
                 {
@@ -78,7 +59,7 @@ namespace Attendance.Server
                 }
             });
 
-            api.MapPost("/register", (Registering registering, Store store) =>
+            api.MapPost("/register", (entUserDetail registering, Store store) =>
             {
                 lock (store)
                 {
@@ -98,7 +79,7 @@ namespace Attendance.Server
                 }
             });
 
-            api.MapPost("/faceAuthentication", (Query query, Store store) =>
+            api.MapPost("/faceAuthentication", (para query, Store store) =>
             {
                 lock (store)
                 {
@@ -152,7 +133,7 @@ namespace Attendance.Server
         /// <summary>
         /// Why the face check is refused before the photo is compared, or null.
         /// </summary>
-        static string Refusal(Query query, Store store, out Employee employee, out Centre centre)
+        static string Refusal(para query, Store store, out Employee employee, out Centre centre)
         {
             employee = store.Employee(query.empCode);
             centre = store.NearestCentre(query.latitude, query.longitude);
