@@ -36,11 +36,6 @@ namespace Attendance.Stubs
         /// </summary>
         public Action<AlertArguments> Alerted { get; set; }
 
-        /// <summary>
-        /// Exceptions that the app let escape to the main thread's loop.
-        /// </summary>
-        public List<Exception> Errors { get; } = new List<Exception>();
-
         public Application App { get; private set; }
 
         public PhonePlatform()
@@ -202,7 +197,7 @@ namespace Attendance.Stubs
                 }
                 catch (Exception e)
                 {
-                    Errors.Add(e);
+                    // What the app lets escape to the main loop is printed, as a phone's log would.
                     Console.Error.WriteLine("[app error] " + e);
                 }
                 running = 0;

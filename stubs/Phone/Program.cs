@@ -23,9 +23,9 @@ namespace Attendance.Phone
 
         public static void Main(string[] args)
         {
+            // The server stand-in on this machine, never the production address.
             int at = Array.IndexOf(args, "--api");
-            if (at >= 0 && at + 1 < args.Length)
-                appInfo.api = args[at + 1];
+            appInfo.api = at >= 0 && at + 1 < args.Length ? args[at + 1] : "http://127.0.0.1:5074";
             // The phone's storage: the app's data folder lives beside the program.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(AppContext.BaseDirectory, "phone-data"));
 
