@@ -95,7 +95,7 @@ namespace Attendance.Stubs
         static void ShowShellContent(Shell shell)
         {
             if (shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content)
-                content.GetOrCreateContent().IsPlatformEnabled = true;
+                content.GetOrCreateContent();
         }
 
         /// <summary>

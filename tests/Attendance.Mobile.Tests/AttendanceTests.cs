@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Builder;
 using Plugin.Connectivity;
 using Plugin.Media;
 using Xamarin.Essentials;
-using Xamarin.Forms;
 using Xunit;
 
 namespace Attendance.Mobile.Tests
@@ -22,8 +21,8 @@ namespace Attendance.Mobile.Tests
             Assert.True(phone.Enabled("btnPhoto"));
             Assert.True(phone.Visible("btnPhotoWithID"));
             Assert.False(phone.Visible("aiLayout"));
-            phone.WaitFor(() => phone.Shown.FindByName<Label>("lblLocation").Text.Contains("Time:"));
-            phone.WaitFor(() => phone.Shown.FindByName<Label>("lblLocation").Text.StartsWith("Current location:Head Office"));
+            phone.WaitFor(() => phone.Text("lblLocation").Contains("Time:"));
+            phone.WaitFor(() => phone.Text("lblLocation").StartsWith("Current location:Head Office"));
         }
 
         [Fact]
@@ -114,9 +113,7 @@ namespace Attendance.Mobile.Tests
         {
             using TestPhone phone = new TestPhone().Start();
             userInfo.setEmployeeCode(empCode);
-            string other = Path.GetTempFileName();
-            File.WriteAllBytes(other, new byte[] { 1, 2, 3 });
-            CrossMedia.Current.NextPhoto = photo == "cancel" ? null : photo == "other face" ? other : TestPhone.RegisteredPhoto;
+            CrossMedia.Current.NextPhoto = photo == "cancel" ? null : photo == "other face" ? TestPhone.OtherFace() : TestPhone.RegisteredPhoto;
             phone.alerts.Clear();
 
             phone.Tap("btnPhoto");
@@ -133,7 +130,7 @@ namespace Attendance.Mobile.Tests
             phone.Tap("btnPhotoWithID");
             Assert.IsType<attendanceWithID>(phone.Shown);
             Assert.StartsWith("Current location:Head Office" + Environment.NewLine, phone.Text("lblLocation"));
-            phone.WaitFor(() => phone.Shown.FindByName<Label>("lblLocation").Text.StartsWith("Current location:Head Office"
+            phone.WaitFor(() => phone.Text("lblLocation").StartsWith("Current location:Head Office"
                 + Environment.NewLine + " Latitude:28.614, Longitude:77.2091" + Environment.NewLine + "  Time:"));
 
             phone.Type("txtEmployeeCode", "E1001");
@@ -152,7 +149,7 @@ namespace Attendance.Mobile.Tests
             phone.Tap("btnPhotoWithID");
 
             Assert.Equal("You can not give attendance.", phone.Text("lblLocation"));
-            phone.WaitFor(() => phone.Shown.FindByName<Label>("lblLocation").Text.StartsWith("You can not give attendance." + Environment.NewLine + "  Time:"));
+            phone.WaitFor(() => phone.Text("lblLocation").StartsWith("You can not give attendance." + Environment.NewLine + "  Time:"));
         }
 
         [Fact]
@@ -160,9 +157,7 @@ namespace Attendance.Mobile.Tests
         {
             using TestPhone phone = new TestPhone().Start();
             phone.Tap("btnPhotoWithID");
-            string other = Path.GetTempFileName();
-            File.WriteAllBytes(other, new byte[] { 9 });
-            CrossMedia.Current.NextPhoto = other;
+            CrossMedia.Current.NextPhoto = TestPhone.OtherFace();
 
             phone.Type("txtEmployeeCode", "E1001");
             phone.Tap("btnPhoto");

@@ -24,6 +24,16 @@ namespace Attendance.Mobile.Tests
         public const double HeadOfficeLat = 28.6140, HeadOfficeLon = 77.2091;
         public static readonly string RegisteredPhoto = Path.Combine(AppContext.BaseDirectory, "photos", "E1001.png");
 
+        /// <summary>
+        /// An image file that is not the registered photo.
+        /// </summary>
+        public static string OtherFace()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, new byte[] { 1, 2, 3 });
+            return path;
+        }
+
         public readonly WebApplication server;
         public readonly Store store;
         public readonly PhonePlatform platform = new PhonePlatform();
