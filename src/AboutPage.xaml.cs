@@ -27,6 +27,8 @@ namespace Attendance.Mobile.Views
         string address = "";
         public bool isError = false;
         private string _resultMessage = "";
+        // Counts the clocks that OnAppearing started; only the latest one keeps running.
+        int clock = 0;
         #endregion
         private IDownloader downloader = DependencyService.Get<IDownloader>();
 
@@ -121,7 +123,8 @@ namespace Attendance.Mobile.Views
                 }
                 );
 
-                return true; // True = Repeat again, False = Stop the timer
+                // The poll stops once the page has been closed and has left the app.
+                return Parent != null;
             });
 
         }
@@ -200,6 +203,7 @@ namespace Attendance.Mobile.Views
                     {
                         lat = location.Latitude;
                         lon = location.Longitude;
+                        centerDetail _centerDetail = null;
                         using (var client = new HttpClient())
                         {
                             string _localVersion = VersionTracking.CurrentVersion;
@@ -213,7 +217,7 @@ namespace Attendance.Mobile.Views
                             var data = new StringContent(json, Encoding.UTF8, "application/json");
                             var result = await client.PostAsync("/api/userAutentication/getNearestCenters", data);
                             var resultContent = await result.Content.ReadAsStringAsync();
-                            centerDetail _centerDetail = JsonConvert.DeserializeObject<centerDetail>(resultContent);
+                            _centerDetail = JsonConvert.DeserializeObject<centerDetail>(resultContent);
                             // A body that deserializes to null, such as an empty one, gets the
                             // technical error message instead of the location text.
                             if (_centerDetail != null)
@@ -265,20 +269,23 @@ namespace Attendance.Mobile.Views
                             }
                         }
 
-                        // Both buttons are turned on only after the server call returns. Every
-                        // failure path above returns before reaching this point.
+                        // Both buttons are turned on only after the server call returns, the photo
+                        // button only when a centre is near. Every failure path above returns
+                        // before reaching this point.
                         btnRegister.IsEnabled = true;
-                        btnPhoto.IsEnabled = true;
+                        btnPhoto.IsEnabled = !string.IsNullOrWhiteSpace(_centerDetail.detail);
 
                         // Repaints the location label once a second with the latest polled message
                         // and the device clock, for example "Current location:... Time: <now>".
-                        // Returning true keeps the timer running.
+                        // It runs until the page appears again and starts a newer clock, or the
+                        // page has been closed.
+                        int _clock = ++clock;
                         Device.StartTimer(TimeSpan.FromSeconds(1), () =>
                         {
 
                             lblLocation.Text = _resultMessage + Environment.NewLine + "  Time: "  + DateTime.Now;
 
-                            return true; // True = Repeat again, False = Stop the timer
+                            return _clock == clock && Parent != null;
                         });
 
                     }
@@ -373,7 +380,9 @@ namespace Attendance.Mobile.Views
                 lblMessage.Text = "Please wait authenticating...";
                 // The bytes are read before the preview is set up. The preview lambda opens its
                 // own stream, so the upload does not depend on when the image loads.
-                var _imageInArray = streamToByteArray(file.GetStream());
+                var _photoStream = file.GetStream();
+                var _imageInArray = streamToByteArray(_photoStream);
+                _photoStream.Dispose();
                 image.Source = ImageSource.FromStream(() =>
                 {
                     var stream = file.GetStream();
@@ -407,8 +416,9 @@ namespace Attendance.Mobile.Views
                 // The request body carries the base64 photo, the coordinates from the last
                 // location fix, the employee code and the app version, with isAuthWithID false to
                 // mark the plain face path rather than the ID path.
-                var result = client.PostAsync("/api/userAutentication/faceAuthentication", data).Result;
-                var resultContent = result.Content.ReadAsStringAsync().Result;
+                var result = await client.PostAsync("/api/userAutentication/faceAuthentication", data);
+                var resultContent = await result.Content.ReadAsStringAsync();
+                client.Dispose();
                 entUserDetail _userDetail = JsonConvert.DeserializeObject<entUserDetail>(resultContent);
                 lblMessage.Text = "";
                 lblMessage.IsVisible = false;
@@ -422,7 +432,7 @@ namespace Attendance.Mobile.Views
                 else
                 {
                     btnPhoto.IsEnabled = true;
-                    if (!string.IsNullOrWhiteSpace(_userDetail.errorMessage))
+                    if (!string.IsNullOrWhiteSpace(_userDetail?.errorMessage))
                     {
                         await DisplayAlert("Failed", _userDetail.errorMessage, "Ok");
                         // After a failed match the preview is reset and the controls and overlay
@@ -459,6 +469,15 @@ namespace Attendance.Mobile.Views
                 ai.IsVisible = false;
                 aiLayout.IsVisible = false;
                 image.Source = "noimage.png";
+            }
+            finally
+            {
+                // Every way out, the early returns included, leaves the overlay hidden and the
+                // button on, so the user can try again.
+                btnPhoto.IsEnabled = true;
+                ai.IsRunning = false;
+                ai.IsVisible = false;
+                aiLayout.IsVisible = false;
             }
         }
 

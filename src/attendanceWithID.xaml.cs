@@ -26,8 +26,12 @@ namespace Attendance.Mobile.Views
         public bool isError = false;
         public string _resultMessage = "";
         /// <summary>
-        /// The constructor starts a poll that never stops, since the timer callback always returns
-        /// true; it keeps refreshing _resultMessage for as long as the app runs.
+        /// Counts the clocks that OnAppearing started; only the latest one keeps running.
+        /// </summary>
+        int clock = 0;
+        /// <summary>
+        /// The constructor starts a poll that keeps refreshing _resultMessage until the page has
+        /// been closed and has left the app.
         /// </summary>
         public attendanceWithID()
         {
@@ -119,7 +123,7 @@ namespace Attendance.Mobile.Views
 
                     }
                 });
-                return true;
+                return Parent != null;
             });
         }
         /// <summary>
@@ -173,6 +177,7 @@ namespace Attendance.Mobile.Views
                         await DisplayAlert("Failed", "Unable to connect with location. Please check your internet or GPS.", "OK");
                         return;
                     }
+                    centerDetail _centerDetail = null;
                     if (location != null)
                     {
 
@@ -190,7 +195,7 @@ namespace Attendance.Mobile.Views
                             StringContent data = new StringContent(json, Encoding.UTF8, "application/json");
                             var result = await client.PostAsync("/api/userAutentication/getNearestCenters", data);
                             string resultContent = await result.Content.ReadAsStringAsync();
-                            var _centerDetail = JsonConvert.DeserializeObject<centerDetail>(resultContent);
+                            _centerDetail = JsonConvert.DeserializeObject<centerDetail>(resultContent);
                             // Same rule as the poll: an empty detail means the device is not near
                             // any work center.
                             if (string.IsNullOrWhiteSpace(_centerDetail.detail))
@@ -209,17 +214,18 @@ namespace Attendance.Mobile.Views
                             }
                         }
                     }
-                    // This runs after the center lookup and enables the button even when the
-                    // lookup above disabled it.
-                    btnPhoto.IsEnabled = true;
+                    // This runs after the center lookup and keeps the button off when the lookup
+                    // found no work center near enough.
+                    btnPhoto.IsEnabled = !string.IsNullOrWhiteSpace(_centerDetail.detail);
 
                     // Every second the label is overwritten with the polled message and the
-                    // current time. Each appearance starts one more such timer, and none is ever
-                    // stopped.
+                    // current time. Each appearance starts a new such timer, which stops the one
+                    // before it; the last one stops once the page has been closed.
+                    int _clock = ++clock;
                     Device.StartTimer(TimeSpan.FromSeconds(1), () =>
                     {
                         lblLocation.Text = _resultMessage + Environment.NewLine + "  Time: " + DateTime.Now.ToString();
-                        return true;
+                        return _clock == clock && Parent != null;
                     });
                 }
                 else
@@ -289,8 +295,8 @@ namespace Attendance.Mobile.Views
                 ai.IsVisible = true;
                 aiLayout.IsVisible = true;
                 btnPhoto.IsEnabled = false;
-                // Returning here leaves the overlay visible and the button disabled, because
-                // nothing before the catch block restores them.
+                // Returning here still hides the overlay and turns the button back on, in the
+                // finally block.
                 if (!Plugin.Connectivity.CrossConnectivity.Current.IsConnected)
                 {
                     await DisplayAlert("Failed", "Internet connection not available. Please try after some time.", "OK");
@@ -328,7 +334,8 @@ namespace Attendance.Mobile.Views
                     DefaultCamera = Plugin.Media.Abstractions.CameraDevice.Front
                 });
 
-                // A null file means the user cancelled the camera; the overlay stays as it was.
+                // A null file means the user cancelled the camera; the finally block hides the
+                // overlay.
                 if (file == null)
                     return;
 
@@ -336,7 +343,9 @@ namespace Attendance.Mobile.Views
                 lblMessage.Text = "Please wait authenticating...";
                 // The photo bytes are read now from a separate stream. The preview below opens its
                 // own stream and deletes the album copy only once that stream is read.
-                byte[] _imageInArray = streamToByteArray(file.GetStream());
+                Stream _photoStream = file.GetStream();
+                byte[] _imageInArray = streamToByteArray(_photoStream);
+                _photoStream.Dispose();
                 image.Source = ImageSource.FromStream(() =>
                 {
                     var stream = file.GetStream();
@@ -374,10 +383,11 @@ namespace Attendance.Mobile.Views
                 string json = JsonConvert.SerializeObject(_para);
                 StringContent data = new StringContent(json, Encoding.UTF8, "application/json");
                 btnPhoto.IsEnabled = false;
-                // .Result blocks the calling thread until the server answers. The page stays
-                // frozen during face checking.
-                var result = client.PostAsync("/api/userAutentication/faceAuthentication", data).Result;
-                string resultContent = result.Content.ReadAsStringAsync().Result;
+                // The answer is awaited, so the page stays responsive and shows the overlay during
+                // face checking.
+                var result = await client.PostAsync("/api/userAutentication/faceAuthentication", data);
+                string resultContent = await result.Content.ReadAsStringAsync();
+                client.Dispose();
                 entUserDetail _userDetail = JsonConvert.DeserializeObject<entUserDetail>(resultContent);
                 lblMessage.Text = "";
                 lblMessage.IsVisible = false;
@@ -388,7 +398,7 @@ namespace Attendance.Mobile.Views
                     btnPhoto.IsEnabled = true;
                     await Navigation.PushAsync(new userDetail(_userDetail, false));
                 }
-                else if (!string.IsNullOrWhiteSpace(_userDetail.errorMessage))
+                else if (!string.IsNullOrWhiteSpace(_userDetail?.errorMessage))
                 {
                     btnPhoto.IsEnabled = true;
                     await DisplayAlert("Failed", _userDetail.errorMessage, "Ok");
@@ -421,6 +431,13 @@ namespace Attendance.Mobile.Views
                 ai.IsVisible = false;
                 aiLayout.IsVisible = false;
                 image.Source = "noimage.png";
+            }
+            finally
+            {
+                btnPhoto.IsEnabled = true;
+                ai.IsRunning = false;
+                ai.IsVisible = false;
+                aiLayout.IsVisible = false;
             }
         }
 

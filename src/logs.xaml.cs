@@ -55,73 +55,84 @@ namespace Attendance.Mobile.Views
             }
             else
             {
-                using (var client = new HttpClient())
+                try
                 {
-                    // take is the page size, 10 records. page is the zero-based index kept in
-                    // pageIndex.
-                    var _para = new
+                    using (var client = new HttpClient())
                     {
-                        eno = empID,
-                        empCode = empCode,
-                        take = 10,
-                        page = pageIndex
-                    };
-                    client.BaseAddress = new Uri(appInfo.api);
-
-                    string json = JsonConvert.SerializeObject(_para);
-                    var data = new StringContent(json, Encoding.UTF8, "application/json");
-                    var result = await client.PostAsync("/api/userAutentication/logs", data);
-                    string resultContent = await result.Content.ReadAsStringAsync();
-                    var _logs = JsonConvert.DeserializeObject<entLog>(resultContent);
-                    // Each response replaces the list, so only the current page's records are
-                    // shown.
-                    lstLog.ItemsSource = _logs.logs;
-
-                    if (pageIndex > 0)  //current page is not 0 or 1
-                    {
-                        if ((pageIndex + 1) <= _logs.totalPages)  //total pages > current page index
+                        // take is the page size, 10 records. page is the zero-based index kept in
+                        // pageIndex.
+                        var _para = new
                         {
-                            // For example, with totalPages 3 and pageIndex 2, 2 + 1 >= 3, so this
-                            // is the last page and Next is disabled.
-                            if ((pageIndex + 1) >= _logs.totalPages)  //current page is already the last page
+                            eno = empID,
+                            empCode = empCode,
+                            take = 10,
+                            page = pageIndex
+                        };
+                        client.BaseAddress = new Uri(appInfo.api);
+
+                        string json = JsonConvert.SerializeObject(_para);
+                        var data = new StringContent(json, Encoding.UTF8, "application/json");
+                        var result = await client.PostAsync("/api/userAutentication/logs", data);
+                        result.EnsureSuccessStatusCode();
+                        string resultContent = await result.Content.ReadAsStringAsync();
+                        var _logs = JsonConvert.DeserializeObject<entLog>(resultContent);
+                        // Each response replaces the list, so only the current page's records are
+                        // shown.
+                        lstLog.ItemsSource = _logs.logs;
+
+                        if (pageIndex > 0)  //current page is not 0 or 1
+                        {
+                            if ((pageIndex + 1) <= _logs.totalPages)  //total pages > current page index
                             {
-                                btnNext.IsEnabled = false;
-                                if (_logs.totalPages > 0)
+                                // For example, with totalPages 3 and pageIndex 2, 2 + 1 >= 3, so this
+                                // is the last page and Next is disabled.
+                                if ((pageIndex + 1) >= _logs.totalPages)  //current page is already the last page
                                 {
-                                    btnPrev.IsEnabled = true;
+                                    btnNext.IsEnabled = false;
+                                    if (_logs.totalPages > 0)
+                                    {
+                                        btnPrev.IsEnabled = true;
+                                    }
+                                }
+                                else  //current page is not the last page yet. Next button is still clickable
+                                {
+                                    btnNext.IsEnabled = true;
+                                    if (_logs.totalPages > 0)
+                                    {
+                                        btnPrev.IsEnabled = true;
+                                    }
                                 }
                             }
-                            else  //current page is not the last page yet. Next button is still clickable
+                            else  //current page is greater than the total pages
+                            {
+                                // The request went past the last page, so only going back is offered.
+                                btnNext.IsEnabled = false;
+                                btnPrev.IsEnabled = true;
+                            }
+                        }
+                        else //current page is 0 or 1
+                        {
+                            btnPrev.IsEnabled = false;
+                            if (_logs.totalPages > 1)
                             {
                                 btnNext.IsEnabled = true;
-                                if (_logs.totalPages > 0)
-                                {
-                                    btnPrev.IsEnabled = true;
-                                }
+                            }
+                            else
+                            {
+                                btnNext.IsEnabled = false;
                             }
                         }
-                        else  //current page is greater than the total pages
-                        {
-                            // The request went past the last page, so only going back is offered.
-                            btnNext.IsEnabled = false;
-                            btnPrev.IsEnabled = true;
-                        }
-                    }
-                    else //current page is 0 or 1
-                    {
-                        btnPrev.IsEnabled = false;
-                        if (_logs.totalPages > 0)
-                        {
-                            btnNext.IsEnabled = true;
-                        }
-                        else
-                        {
-                            btnNext.IsEnabled = false;
-                        }
-                    }
 
+                        aiLayout.IsVisible = false;
+                        ai.IsRunning = false;
+                    }
+                }
+                catch (Exception err)
+                {
+                    // A failed request leaves the list as it was, and the overlay is hidden.
                     aiLayout.IsVisible = false;
                     ai.IsRunning = false;
+                    await DisplayAlert("Error", err.Message, "Ok");
                 }
             }
         }

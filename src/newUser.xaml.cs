@@ -27,7 +27,7 @@ namespace Attendance.Mobile.Views
             try
             {
                 // isUpdate is set only by a successful detail lookup, so it reflects the last
-                // employee loaded, not whatever is currently typed in txtEmpCode.
+                // employee loaded; typing another code turns Save off until the next lookup.
                 if (isUpdate)
                 {
                     // The confirmation is asked only when a new photo was taken, because only a
@@ -89,9 +89,9 @@ namespace Attendance.Mobile.Views
                                 }
                                 else
                                 {
-                                    // Without a new photo the update message says approval is
-                                    // pending; with one it only reports a save.
-                                    if (!isTookPhoto)
+                                    // With a new photo the update message says approval is
+                                    // pending; without one it only reports a save.
+                                    if (isTookPhoto)
                                         await DisplayAlert("Success", "Your information updated successfully and pending for approval.", "Ok");
                                     else
                                         await DisplayAlert("Success", "Your information saved successfully.", "Ok");
@@ -117,6 +117,7 @@ namespace Attendance.Mobile.Views
                                 }
                                 else
                                 {
+                                    lblMessage.IsVisible = false;
                                     await DisplayAlert("Error", resultContent, "Ok");
                                     btnSave.IsEnabled = true;
                                     btnTakePhoto.IsEnabled = true;
@@ -189,6 +190,7 @@ namespace Attendance.Mobile.Views
                             }
                             else
                             {
+                                lblMessage.IsVisible = false;
                                 await DisplayAlert("Error", resultContent, "Ok");
                                 btnSave.IsEnabled = true;
                                 btnTakePhoto.IsEnabled = true;
@@ -199,7 +201,10 @@ namespace Attendance.Mobile.Views
             }
             catch (Exception err)
             {
-                await DisplayAlert("Invalid Image", "Your image is invalid please try again.", "Ok");
+                lblMessage.IsVisible = false;
+                await DisplayAlert("Error", err.Message, "Ok");
+                btnSave.IsEnabled = true;
+                btnTakePhoto.IsEnabled = true;
             }
             finally
             {
@@ -210,6 +215,15 @@ namespace Attendance.Mobile.Views
         }
 
 
+
+        /// <summary>
+        /// A code typed after a lookup is not checked yet: Save and Take Photo wait for Get Detail.
+        /// </summary>
+        private void txtEmpCode_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            btnSave.IsEnabled = false;
+            btnTakePhoto.IsEnabled = false;
+        }
 
         private async void btnTakePhoto_Clicked(object sender, EventArgs e)
         {
@@ -251,7 +265,9 @@ namespace Attendance.Mobile.Views
             // A second GetStream call is read here because the stream handed to image.Source is
             // consumed separately by the image loader; sharing one stream between both would leave
             // one reader at its end.
-            byte[] _imageInArray = streamToByteArray(file.GetStream());
+            Stream _photoStream = file.GetStream();
+            byte[] _imageInArray = streamToByteArray(_photoStream);
+            _photoStream.Dispose();
             this._imageInBase64 = Convert.ToBase64String(_imageInArray);
 
             // Marks that the user supplied a photo, which drives the approval confirmation and the
@@ -304,6 +320,8 @@ namespace Attendance.Mobile.Views
                     txtName.Text = "";
                     txtDepartment.Text = "";
                     image.Source = "noimage.png";
+                    _imageInBase64 = "";
+                    isTookPhoto = false;
                     btnTakePhoto.IsEnabled = false;
                     btnSave.IsEnabled = false;
                     lblMessage.Text = "";
@@ -340,11 +358,10 @@ namespace Attendance.Mobile.Views
                         // catch below.
                         if (!string.IsNullOrWhiteSpace(_aboutUser.photo))
                         {
-                            // The MemoryStream is created once and captured by the factory, so a
-                            // second read of this ImageSource would start at the end of the
-                            // stream.
-                            Stream stream = new MemoryStream(base64ToBytes(_aboutUser.photo));
-                            ImageSource imageSource = ImageSource.FromStream(() => stream);
+                            // The photo is decoded once, and the factory gives each read of this
+                            // ImageSource a new stream over it.
+                            byte[] _photo = base64ToBytes(_aboutUser.photo);
+                            ImageSource imageSource = ImageSource.FromStream(() => new MemoryStream(_photo));
                             image.Source = imageSource;
                         }
 
@@ -399,6 +416,7 @@ namespace Attendance.Mobile.Views
             }
             finally
             {
+                this.IsBusy = false;
                 btnGetDetail.IsEnabled = true;
                 waitBar.IsVisible = false;
                 waitSpin.IsRunning = false;

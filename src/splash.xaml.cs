@@ -23,35 +23,43 @@ namespace Attendance.Mobile.Views
             base.OnAppearing();
             using (HttpClient client = new HttpClient())
             {
-                client.BaseAddress = new Uri(appInfo.api);
-                var result = await client.GetAsync("/api/userAutentication/currentversion");
-                string _version = await result.Content.ReadAsStringAsync();
-                // The endpoint returns a JSON string literal, so deserializing removes the
-                // surrounding quotes before comparing.
-                _version = Newtonsoft.Json.JsonConvert.DeserializeObject<string>(_version);
-                lblVersion.Text = "Version: " + _version;
-
-                VersionTracking.Track();
-
-                string _localVersion = VersionTracking.CurrentVersion;
-                // Strips newlines so stray line breaks don't make equal versions compare as
-                // different.
-                _localVersion = _localVersion.Replace(Environment.NewLine, "");
-                // Any difference triggers the prompt, whether the server version is newer or
-                // older.
-                if (string.Compare(_localVersion,_version) != 0)
+                try
                 {
-                    bool _response = await DisplayAlert("New Version", "New version of this app available. Do you want to update?", "Yes! Update", "No! Later");
+                    client.BaseAddress = new Uri(appInfo.api);
+                    var result = await client.GetAsync("/api/userAutentication/currentversion");
+                    result.EnsureSuccessStatusCode();
+                    string _version = await result.Content.ReadAsStringAsync();
+                    // The endpoint returns a JSON string literal, so deserializing removes the
+                    // surrounding quotes before comparing.
+                    _version = Newtonsoft.Json.JsonConvert.DeserializeObject<string>(_version);
+                    lblVersion.Text = "Version: " + _version;
 
-                    if (_response)
+                    VersionTracking.Track();
+
+                    string _localVersion = VersionTracking.CurrentVersion;
+                    // Strips newlines so stray line breaks don't make equal versions compare as
+                    // different.
+                    _localVersion = _localVersion.Replace(Environment.NewLine, "");
+                    // Any difference triggers the prompt, whether the server version is newer or
+                    // older.
+                    if (string.Compare(_localVersion,_version) != 0)
                     {
-                        await Launcher.OpenAsync(new Uri(appInfo.api + "/update"));
+                        bool _response = await DisplayAlert("New Version", "New version of this app available. Do you want to update?", "Yes! Update", "No! Later");
+
+                        if (_response)
+                        {
+                            await Launcher.OpenAsync(new Uri(appInfo.api + "/update"));
+                        }
                     }
+                }
+                catch (Exception err)
+                {
+                    await DisplayAlert("Error", err.Message, "Ok");
                 }
 
 
-                // Reached whether the user accepts or declines, so the app continues after the
-                // browser opens.
+                // Reached whether the user accepts or declines, or the check fails, so the app
+                // continues after the browser opens.
                 Application.Current.MainPage = new AppShell();
             }
         }

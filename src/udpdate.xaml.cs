@@ -26,12 +26,14 @@ namespace Attendance.Mobile.Views
         {
             InitializeComponent();
             _currentVersion = verison;
+            string _link = lblNewVersion.Text;
             tapGestureRecognizer = new TapGestureRecognizer();
             tapGestureRecognizer.Tapped += async (s, e) =>
             {
                
-                // The sender is the tapped label, and its current text is opened as the URI.
-                await Launcher.OpenAsync(new Uri((s as Label).Text));
+                // The link that the XAML gives is opened: OnAppearing puts the version in the
+                // tapped label's text.
+                await Launcher.OpenAsync(new Uri(_link));
 
                 string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 string filename = Path.Combine(path, appInfo.versionFile);
@@ -60,26 +62,34 @@ namespace Attendance.Mobile.Views
         protected override async void OnAppearing()
         {
             base.OnAppearing();
-            using (HttpClient client = new HttpClient())
+            try
             {
-                client.BaseAddress = new Uri(appInfo.api);
-                var result = await client.GetAsync("/api/userAutentication/currentversion");
-                string _version = await result.Content.ReadAsStringAsync();
-                _version = Newtonsoft.Json.JsonConvert.DeserializeObject<string>(_version);
-
-                string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                string filename = Path.Combine(path, appInfo.versionFile);
-                bool doesExist = File.Exists(filename);
-                // This local hides the field, so the labels show the file's contents rather than
-                // the constructor argument.
-                string _currentVersion = "";
-                if (doesExist)
+                using (HttpClient client = new HttpClient())
                 {
-                    _currentVersion = File.ReadAllText(filename);
+                    client.BaseAddress = new Uri(appInfo.api);
+                    var result = await client.GetAsync("/api/userAutentication/currentversion");
+                    result.EnsureSuccessStatusCode();
+                    string _version = await result.Content.ReadAsStringAsync();
+                    _version = Newtonsoft.Json.JsonConvert.DeserializeObject<string>(_version);
+
+                    string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                    string filename = Path.Combine(path, appInfo.versionFile);
+                    bool doesExist = File.Exists(filename);
+                    // This local hides the field, so the labels show the file's contents rather than
+                    // the constructor argument.
+                    string _currentVersion = "";
+                    if (doesExist)
+                    {
+                        _currentVersion = File.ReadAllText(filename);
+                    }
+                    // Replaces the label texts set in the constructor, including the link text.
+                    lblNewVersion.Text = "New Version: " + _version;
+                    lblCurrentVersion.Text = "Current Version: " + _currentVersion;
                 }
-                // Replaces the label texts set in the constructor, including the link text.
-                lblNewVersion.Text = "New Version: " + _version;
-                lblCurrentVersion.Text = "Current Version: " + _currentVersion;
+            }
+            catch (Exception err)
+            {
+                await DisplayAlert("Error", err.Message, "Ok");
             }
         }
         /// <summary>

@@ -35,23 +35,33 @@ namespace Attendance.Mobile.Views
             lblCurrentVersion.Text = "Current Version: " + VersionTracking.CurrentVersion;
 
 
-            var client = new HttpClient();
-            client.BaseAddress = new Uri(appInfo.api);
-            var result = await client.GetAsync("/api/userAutentication/currentversion");
-            var _version = await result.Content.ReadAsStringAsync();
-            // The endpoint returns a JSON string literal, so this strips the surrounding quotes
-            // before comparing.
-            _version = Newtonsoft.Json.JsonConvert.DeserializeObject<string>(_version);
-
-            lblNew.Text = "New Version: " + _version;
-            // Ordinal-style exact comparison: any difference, including an older server version,
-            // shows the download link.
-            if (string.Compare(_version, VersionTracking.CurrentVersion) != 0) lblNewVersion.IsVisible = true;
-            else
+            try
             {
-                lblCurrentVersion.IsVisible = true;
-                lblNewVersion.IsVisible = false;
-                lblNew.Text = "App is UpToDate.";
+                using (var client = new HttpClient())
+                {
+                    client.BaseAddress = new Uri(appInfo.api);
+                    var result = await client.GetAsync("/api/userAutentication/currentversion");
+                    result.EnsureSuccessStatusCode();
+                    var _version = await result.Content.ReadAsStringAsync();
+                    // The endpoint returns a JSON string literal, so this strips the surrounding quotes
+                    // before comparing.
+                    _version = Newtonsoft.Json.JsonConvert.DeserializeObject<string>(_version);
+
+                    lblNew.Text = "New Version: " + _version;
+                    // Ordinal-style exact comparison: any difference, including an older server version,
+                    // shows the download link.
+                    if (string.Compare(_version, VersionTracking.CurrentVersion) != 0) lblNewVersion.IsVisible = true;
+                    else
+                    {
+                        lblCurrentVersion.IsVisible = true;
+                        lblNewVersion.IsVisible = false;
+                        lblNew.Text = "App is UpToDate.";
+                    }
+                }
+            }
+            catch (Exception err)
+            {
+                await DisplayAlert("Error", err.Message, "Ok");
             }
 
 

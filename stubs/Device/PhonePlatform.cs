@@ -38,6 +38,18 @@ namespace Attendance.Stubs
 
         public Application App { get; private set; }
 
+        /// <summary>
+        /// How many timers that the app started still run.
+        /// </summary>
+        public int RunningTimers
+        {
+            get
+            {
+                lock (timers)
+                    return timers.Count;
+            }
+        }
+
         public PhonePlatform()
         {
             mainThread = new Thread(Loop) { IsBackground = true, Name = "main" };
@@ -327,7 +339,11 @@ namespace Attendance.Stubs
                 if (!disposed && callback())
                     timer.Change(interval, Timeout.InfiniteTimeSpan);
                 else
+                {
                     timer.Dispose();
+                    lock (timers)
+                        timers.Remove(timer);
+                }
             }), null, Timeout.Infinite, Timeout.Infinite);
             lock (timers)
             {

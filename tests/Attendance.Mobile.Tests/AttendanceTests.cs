@@ -73,6 +73,7 @@ namespace Attendance.Mobile.Tests
             phone.Start();
 
             Assert.Equal("You can not give attendance.", phone.Text("lblLocation"));
+            Assert.False(phone.Enabled("btnPhoto"));
         }
 
         [Fact]
@@ -121,6 +122,35 @@ namespace Attendance.Mobile.Tests
             Assert.IsType<AboutPage>(phone.Shown);
             Assert.Equal(alert == null ? new string[0] : new[] { alert }, phone.alerts);
             Assert.Empty(phone.store.attendances);
+            Assert.True(phone.Enabled("btnPhoto"));
+            Assert.False(phone.Visible("aiLayout"));
+        }
+
+        /// <summary>
+        /// The page waits for the face check without blocking the main thread: it shows that it
+        /// is authenticating while the server has not answered.
+        /// </summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void GiveAttendance_WhileTheServerChecks_ShowsItIsAuthenticating(bool withID)
+        {
+            using TestPhone phone = new TestPhone().Start();
+            userInfo.setEmployeeCode("E1001");
+            if (withID)
+            {
+                phone.Tap("btnPhotoWithID");
+                phone.Type("txtEmployeeCode", "E1001");
+            }
+            phone.holding = "/faceAuthentication";
+
+            phone.platform.Invoke(() => phone.View<Xamarin.Forms.Button>("btnPhoto").SendClicked());
+
+            Assert.Equal("Please wait authenticating...", phone.Text("lblMessage"));
+            Assert.True(phone.Visible("aiLayout"));
+            phone.released.SetResult();
+            phone.Settle();
+            Assert.IsType<userDetail>(phone.Shown);
         }
 
         [Fact]
@@ -149,6 +179,7 @@ namespace Attendance.Mobile.Tests
             phone.Tap("btnPhotoWithID");
 
             Assert.Equal("You can not give attendance.", phone.Text("lblLocation"));
+            Assert.False(phone.Enabled("btnPhoto"));
             phone.WaitFor(() => phone.Text("lblLocation").StartsWith("You can not give attendance." + Environment.NewLine + "  Time:"));
         }
 
@@ -164,6 +195,39 @@ namespace Attendance.Mobile.Tests
 
             Assert.Contains("Failed: Your picture was not clear or registered with this app.", phone.alerts);
             Assert.IsType<AboutPage>(phone.Shown);
+        }
+
+        [Fact]
+        public void AttendanceWithID_CameraCancelled_CanTryAgain()
+        {
+            using TestPhone phone = new TestPhone().Start();
+            phone.Tap("btnPhotoWithID");
+            CrossMedia.Current.NextPhoto = null;
+
+            phone.Tap("btnPhoto");
+
+            Assert.True(phone.Enabled("btnPhoto"));
+            Assert.False(phone.Visible("aiLayout"));
+        }
+
+        /// <summary>
+        /// Each appearance of a page starts a clock that replaces the one before it, and a closed
+        /// page's poll and clock stop.
+        /// </summary>
+        [Fact]
+        public void AttendanceWithID_ShownAgainThenClosed_StopsItsTimers()
+        {
+            using TestPhone phone = new TestPhone().Start();
+            int onRoot = phone.platform.RunningTimers;
+            phone.Tap("btnPhotoWithID");
+            phone.Type("txtEmployeeCode", "E1001");
+            phone.Tap("btnPhoto");
+
+            phone.Back();
+            phone.WaitFor(() => phone.platform.RunningTimers == onRoot + 2);
+
+            phone.Back();
+            phone.WaitFor(() => phone.platform.RunningTimers == onRoot);
         }
     }
 }

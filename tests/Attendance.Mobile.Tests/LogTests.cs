@@ -6,10 +6,12 @@ namespace Attendance.Mobile.Tests
 {
     public class LogTests
     {
-        [Fact]
-        public void Log_PagesOfTenForTheStoredCode_WithPreviousAndNextRules()
+        /// <summary>
+        /// Opens the log of E1001, who has eleven entries, Centre 0 to Centre 10.
+        /// </summary>
+        static TestPhone OpenElevenEntries()
         {
-            using var phone = new TestPhone(store =>
+            var phone = new TestPhone(store =>
             {
                 for (int i = 0; i < 12; i++)
                     store.attendances.Add(new Attendance.Server.Attendance { empCode = i < 11 ? "E1001" : "E1002", location = "Centre " + i, time = new DateTime(2026, 12, 1).AddDays(i) });
@@ -17,6 +19,13 @@ namespace Attendance.Mobile.Tests
             phone.Start();
             userInfo.setEmployeeCode("E1001");
             phone.Go("Attendance Log");
+            return phone;
+        }
+
+        [Fact]
+        public void Log_PagesOfTenForTheStoredCode_WithPreviousAndNextRules()
+        {
+            using TestPhone phone = OpenElevenEntries();
 
             Assert.Equal(10, Entries(phone).Count);
             Assert.Equal("Centre 10", Entries(phone)[0].location);
@@ -31,6 +40,25 @@ namespace Attendance.Mobile.Tests
             phone.Tap("btnPrev");
             Assert.Equal("Centre 10", Entries(phone)[0].location);
             Assert.False(phone.Enabled("btnPrev"));
+        }
+
+        [Theory]
+        [InlineData("stopped")]
+        [InlineData("error status")]
+        public void Log_ServerFailsOnNext_TellsTheErrorAndKeepsThePage(string failure)
+        {
+            using TestPhone phone = OpenElevenEntries();
+            if (failure == "stopped")
+                phone.server.StopAsync().Wait();
+            else
+                phone.failing = "/logs";
+            phone.alerts.Clear();
+
+            phone.Tap("btnNext");
+
+            Assert.StartsWith("Error: ", Assert.Single(phone.alerts));
+            Assert.False(phone.Visible("aiLayout"));
+            Assert.Equal(10, Entries(phone).Count);
         }
 
         [Fact]

@@ -46,10 +46,22 @@ namespace Attendance.Mobile.Tests
             Assert.Equal(empCode != "NOBODY", phone.Enabled("btnTakePhoto"));
         }
 
-        [Fact]
-        public void Register_NewEmployeeWithoutPhoto_AsksForIt()
+        /// <summary>
+        /// Also when a photo was taken for the employee looked up before.
+        /// </summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Register_NewEmployeeWithoutPhoto_AsksForIt(bool photoForAnother)
         {
-            using TestPhone phone = OpenNewUser("E1003");
+            using TestPhone phone = OpenNewUser(photoForAnother ? "E1001" : "E1003");
+            if (photoForAnother)
+            {
+                phone.Tap("btnTakePhoto");
+                phone.Type("txtEmpCode", "E1003");
+                phone.Tap("btnGetDetail");
+                phone.alerts.Clear();
+            }
 
             phone.Tap("btnSave");
 
@@ -72,7 +84,7 @@ namespace Attendance.Mobile.Tests
             Assert.Equal("Confirm!", phone.alerts[0].Split(':')[0]);
             Assert.Equal(!confirm, phone.store.Registration("E1001").isActive);
             if (confirm)
-                Assert.Equal("Success: Your information saved successfully.", phone.alerts[1]);
+                Assert.Equal("Success: Your information updated successfully and pending for approval.", phone.alerts[1]);
             Assert.Equal(confirm ? "E1001" : "", userInfo.getEmployeeCode());
         }
 
@@ -87,6 +99,34 @@ namespace Attendance.Mobile.Tests
             Assert.Equal("E1001", userInfo.getEmployeeCode());
             Assert.True(phone.store.Registration("E1001").isActive);
             Assert.IsType<AboutPage>(phone.Shown);
+        }
+
+        [Fact]
+        public void Update_CodeTypedAfterTheLookup_WaitsForGetDetail()
+        {
+            using TestPhone phone = OpenNewUser("E1001");
+            phone.Type("txtEmpCode", "E9999");
+
+            phone.Tap("btnSave");
+
+            Assert.False(phone.Enabled("btnSave"));
+            Assert.False(phone.Enabled("btnTakePhoto"));
+            Assert.Equal("", userInfo.getEmployeeCode());
+        }
+
+        [Fact]
+        public void Register_ServerStopped_TellsTheErrorAndCanRetry()
+        {
+            using TestPhone phone = OpenNewUser("E1003");
+            phone.Tap("btnTakePhoto");
+            phone.server.StopAsync().Wait();
+
+            phone.Tap("btnSave");
+
+            Assert.StartsWith("Error: ", Assert.Single(phone.alerts));
+            Assert.True(phone.Enabled("btnSave"));
+            Assert.True(phone.Enabled("btnTakePhoto"));
+            Assert.False(phone.Visible("lblMessage"));
         }
     }
 }

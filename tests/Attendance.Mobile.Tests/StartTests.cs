@@ -31,6 +31,16 @@ namespace Attendance.Mobile.Tests
         }
 
         [Fact]
+        public void Start_ServerStopped_TellsAndStillShowsShell()
+        {
+            using var phone = new TestPhone();
+            phone.server.StopAsync().Wait();
+            phone.Start();
+
+            Assert.StartsWith("Error: ", phone.alerts[0]);
+        }
+
+        [Fact]
         public void Shell_Menu_ReachesEveryTopLevelPage()
         {
             using TestPhone phone = new TestPhone().Start();
@@ -76,6 +86,17 @@ namespace Attendance.Mobile.Tests
 
             Assert.Equal("App is UpToDate.", phone.Text("lblNew"));
             Assert.False(phone.Visible("lblNewVersion"));
+        }
+
+        [Fact]
+        public void Updates_ServerStopped_TellsTheError()
+        {
+            using TestPhone phone = new TestPhone().Start();
+            phone.server.StopAsync().Wait();
+            phone.alerts.Clear();
+            phone.Go("Updates");
+
+            Assert.StartsWith("Error: ", Assert.Single(phone.alerts));
         }
     }
 }

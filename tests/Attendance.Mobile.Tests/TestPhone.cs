@@ -3,6 +3,7 @@ using Attendance.Mobile.Models;
 using Attendance.Server;
 using Attendance.Stubs;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Plugin.Connectivity;
 using Plugin.Media;
@@ -40,6 +41,13 @@ namespace Attendance.Mobile.Tests
         public readonly List<string> alerts = new List<string>();
         public bool acceptAlerts = true;
 
+        /// <summary>
+        /// Requests whose path ends with failing are answered 500 with a JSON error body; those
+        /// whose path ends with holding wait until released, five seconds at most.
+        /// </summary>
+        public string failing, holding;
+        public readonly TaskCompletionSource released = new TaskCompletionSource();
+
         public TestPhone(Action<Store> data = null, WebApplication otherServer = null)
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
@@ -52,6 +60,19 @@ namespace Attendance.Mobile.Tests
             store = server.Services.GetService<Store>();
             if (store != null)
                 data?.Invoke(store);
+            server.Use(async (context, next) =>
+            {
+                string path = context.Request.Path.Value;
+                if (holding != null && path.EndsWith(holding))
+                    await Task.WhenAny(released.Task, Task.Delay(5000));
+                if (failing != null && path.EndsWith(failing))
+                {
+                    context.Response.StatusCode = 500;
+                    await context.Response.WriteAsJsonAsync(new { title = "Server error" });
+                }
+                else
+                    await next();
+            });
             server.StartAsync().Wait();
             appInfo.api = server.Urls.First();
             platform.Alerted = alert =>
@@ -88,6 +109,12 @@ namespace Attendance.Mobile.Tests
         public void Tap(string button)
         {
             platform.Invoke(() => Shown.FindByName<Button>(button).SendClicked());
+            Settle();
+        }
+
+        public void Back()
+        {
+            platform.Invoke(() => platform.App.MainPage.Navigation.PopAsync());
             Settle();
         }
 
