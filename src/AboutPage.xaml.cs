@@ -343,7 +343,7 @@ namespace Attendance.Mobile.Views
                     await DisplayAlert("No Camera", ":( No camera available.", "OK");
                     return;
                 }
-                string curentAddress = "";
+                string currentAddress = "";
                 // Zero coordinates mean no fix has been stored yet, either from OnAppearing or
                 // from the background poll.
                 if (lat == 0 || lon == 0)
@@ -407,7 +407,7 @@ namespace Attendance.Mobile.Views
                 string _localVersion = VersionTracking.CurrentVersion;
                 _localVersion = _localVersion.Replace(System.Environment.NewLine, "");
                 para _para = new para();
-                _para = new para { image = _imageInBase64, latitude = lat.ToString(), longitude = lon.ToString(), address = curentAddress, empCode = userInfo.getEmployeeCode(), version = _localVersion, isAuthWithID = false };
+                _para = new para { image = _imageInBase64, latitude = lat.ToString(), longitude = lon.ToString(), address = currentAddress, empCode = userInfo.getEmployeeCode(), version = _localVersion, isAuthWithID = false };
                 _bindingCommand.isRunning = true;
                 var json = JsonConvert.SerializeObject(_para);
                 var data = new StringContent(json, Encoding.UTF8, "application/json");

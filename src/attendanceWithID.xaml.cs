@@ -77,20 +77,20 @@ namespace Attendance.Mobile.Views
 
                                         var result = await client.PostAsync("/api/userAutentication/getNearestCenters", data);
                                         string resultContent = await result.Content.ReadAsStringAsync();
-                                        var _s = JsonConvert.DeserializeObject<centerDetail>(resultContent).detail;
-                                        if (_s != "_ver_error")
+                                        var _detail = JsonConvert.DeserializeObject<centerDetail>(resultContent).detail;
+                                        if (_detail != "_ver_error")
                                         {
                                             // An empty detail from the server means no work center
                                             // is near enough, so the message tells the user
                                             // attendance is not allowed.
-                                            if (string.IsNullOrWhiteSpace(_s))
+                                            if (string.IsNullOrWhiteSpace(_detail))
                                             {
                                                 _resultMessage = "You can not give attendance.";
 
                                             }
                                             else
                                             {
-                                                _resultMessage = "Current location:" + _s + Environment.NewLine + " Latitude:" + lat.ToString() + ", Longitude:" + lon.ToString();
+                                                _resultMessage = "Current location:" + _detail + Environment.NewLine + " Latitude:" + lat.ToString() + ", Longitude:" + lon.ToString();
                                             }
                                         }
                                         else
@@ -98,7 +98,7 @@ namespace Attendance.Mobile.Views
                                             // isError is public and shared with OnAppearing, where
                                             // it decides whether the overlay is hidden.
                                             isError = true;
-                                            _resultMessage = "Current location:" + _s + Environment.NewLine + " Latitude:" + lat.ToString() + ", Longitude:" + lon.ToString();
+                                            _resultMessage = "Current location:" + _detail + Environment.NewLine + " Latitude:" + lat.ToString() + ", Longitude:" + lon.ToString();
                                         }
                                     }
                                 }
@@ -308,7 +308,7 @@ namespace Attendance.Mobile.Views
                     return;
                 }
 
-                string curentAddress = "";
+                string currentAddress = "";
                 // lat and lon are still 0 until a location has been read, so this stops a photo
                 // being sent without a position.
                 if (lat == 0 || lon == 0)
@@ -375,7 +375,7 @@ namespace Attendance.Mobile.Views
                     image = _imageInBase64,
                     latitude = lat.ToString(),
                     longitude = lon.ToString(),
-                    address = curentAddress,
+                    address = currentAddress,
                     empCode = txtEmployeeCode.Text,
                     version = _localVersion,
                     isAuthWithID = true

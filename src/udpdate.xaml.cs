@@ -22,10 +22,10 @@ namespace Attendance.Mobile.Views
         /// The version passed here is shown on the page and written to the version file when the
         /// link is tapped.
         /// </summary>
-        public udpdate(string verison= "")
+        public udpdate(string version= "")
         {
             InitializeComponent();
-            _currentVersion = verison;
+            _currentVersion = version;
             string _link = lblNewVersion.Text;
             tapGestureRecognizer = new TapGestureRecognizer();
             tapGestureRecognizer.Tapped += async (s, e) =>

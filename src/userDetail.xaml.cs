@@ -17,21 +17,21 @@ namespace Attendance.Mobile.Views
         {
             InitializeComponent();
         }
-        public userDetail(entUserDetail para,bool isFale)
+        public userDetail(entUserDetail user,bool isFale)
         {
             InitializeComponent();
             // Every round bracket is removed, so "(Sales)" shows as "Sales". A null department
             // throws here, before any other label is filled.
-            lblDepartment.Text =para.department.Replace("(","").Replace(")","").ToString();
-            lblMessage.Text = "Dear "+para.name + " your attendance has been recorded successfully";
+            lblDepartment.Text =user.department.Replace("(","").Replace(")","").ToString();
+            lblMessage.Text = "Dear "+user.name + " your attendance has been recorded successfully";
 
-            lblName.Text = para.name;
-            lblInTime.Text = para.sInTime;
-            lblAddress.Text = para.address;
+            lblName.Text = user.name;
+            lblInTime.Text = user.sInTime;
+            lblAddress.Text = user.address;
 
             // Kept on the page for the attendance log button.
-            _empCode = para.empCode;
-            _empID = para.userID;
+            _empCode = user.empCode;
+            _empID = user.userID;
         }
         async void btnLog_Clicked(object sender, EventArgs e)
         {
