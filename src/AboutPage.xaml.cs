@@ -402,12 +402,10 @@ namespace Attendance.Mobile.Views
                 btnPhoto.IsEnabled = false;
                 btnRegister.IsEnabled = false;
                 HttpClient client = new HttpClient();
-                var _api = appInfo.api;
                 client.BaseAddress = new Uri(appInfo.api);
                 string _localVersion = VersionTracking.CurrentVersion;
                 _localVersion = _localVersion.Replace(System.Environment.NewLine, "");
-                para _para = new para();
-                _para = new para { image = _imageInBase64, latitude = lat.ToString(), longitude = lon.ToString(), address = currentAddress, empCode = userInfo.getEmployeeCode(), version = _localVersion, isAuthWithID = false };
+                para _para = new para { image = _imageInBase64, latitude = lat.ToString(), longitude = lon.ToString(), address = currentAddress, empCode = userInfo.getEmployeeCode(), version = _localVersion, isAuthWithID = false };
                 _bindingCommand.isRunning = true;
                 var json = JsonConvert.SerializeObject(_para);
                 var data = new StringContent(json, Encoding.UTF8, "application/json");
@@ -487,10 +485,9 @@ namespace Attendance.Mobile.Views
         /// </summary>
         public byte[] streamToByteArray(System.IO.Stream input)
         {
-            MemoryStream ms = new MemoryStream();
             byte[] buffer = new byte[16 * 1024];
 
-            using (ms = new MemoryStream())
+            using (MemoryStream ms = new MemoryStream())
             {
                 int read;
                 while ((read = input.Read(buffer, 0, buffer.Length)) > 0)

@@ -268,9 +268,8 @@ namespace Attendance.Mobile.Views
         /// </summary>
         public byte[] streamToByteArray(Stream input)
         {
-            MemoryStream ms = new MemoryStream();
             byte[] buffer = new byte[16 * 1024];
-            using (ms = new MemoryStream())
+            using (MemoryStream ms = new MemoryStream())
             {
                 int read;
 
@@ -365,12 +364,10 @@ namespace Attendance.Mobile.Views
                 aiLayout.IsVisible = true;
                 btnPhoto.IsEnabled = false;
                 HttpClient client = new HttpClient();
-                var _ss = appInfo.api;
                 client.BaseAddress = new Uri(appInfo.api);
                 string _localVersion = VersionTracking.CurrentVersion;
                 _localVersion = _localVersion.Replace(Environment.NewLine, "");
-                var _para = new para();
-                _para = new para
+                var _para = new para
                 {
                     image = _imageInBase64,
                     latitude = lat.ToString(),

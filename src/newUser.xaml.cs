@@ -58,9 +58,8 @@ namespace Attendance.Mobile.Views
                             return;
                         }
 
-                        //call the regitration api on update to save information with photo
+                        //call the registration api on update to save information with photo
 
-                        var _isUpdate = true;
                         var _userInformation = new entUserDetail()
                         {
                             name = this.txtName.Text,
@@ -143,9 +142,8 @@ namespace Attendance.Mobile.Views
                         await DisplayAlert("Photo missing", "Photo is missing", "Ok");
                         return;
                     }
-                    //call the regitration api on update to save information with photo
+                    //call the registration api to save the new information with photo
 
-                    var _isUpdate = false;
                     var _userInformation = new entUserDetail()
                     {
                         name = this.txtName.Text,
@@ -298,8 +296,7 @@ namespace Attendance.Mobile.Views
         {
             try
             {
-                var _bytes = Convert.FromBase64String(base64);
-                return _bytes;
+                return Convert.FromBase64String(base64);
             }
             catch (Exception err)
             {

@@ -22,7 +22,7 @@ namespace Attendance.Mobile.Views
             InitializeComponent();
             // Every round bracket is removed, so "(Sales)" shows as "Sales". A null department
             // throws here, before any other label is filled.
-            lblDepartment.Text =user.department.Replace("(","").Replace(")","").ToString();
+            lblDepartment.Text =user.department.Replace("(","").Replace(")","");
             lblMessage.Text = "Dear "+user.name + " your attendance has been recorded successfully";
 
             lblName.Text = user.name;
